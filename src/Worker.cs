@@ -242,8 +242,8 @@ namespace PrintAgentService
             {
                 // Only the first character of the escaped status is sent, so 'DONE' gives 'D' and
                 // 'ERROR: ...' gives 'E', matching the backend's single-letter codes.
-                var url = $"{_apiBase}/setPrintStatus.mp?id={job.id}&status={Uri.EscapeDataString(job.status)[0]}";
-                var res = await _http.GetAsync(url);
+                var url = $"{(_apiBase ?? "").TrimEnd('/')}/setPrintStatus.mp?id={job.id}&status={Uri.EscapeDataString(job.status)[0]}";
+                using var res = await _http.GetAsync(url);
                 if (!res.IsSuccessStatusCode)
                     Logger.Write($"[WARN] Failed to update print status for job {job.id} (HTTP {res.StatusCode})");
                 else
